@@ -13,10 +13,12 @@ namespace PluginHost {
         /// </summary>
         public static PluginResolver Instance = new PluginResolver();
         public Dictionary<string, string> Dirs;
+        public Dictionary<string, Assembly> Loaded;
 
         // Constructor: initialize internal state
         public PluginResolver() {
             Dirs = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            Loaded = new Dictionary<string, Assembly>(StringComparer.OrdinalIgnoreCase);
             AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(OnResolve);
             GC.KeepAlive(this);
         }
@@ -38,6 +40,11 @@ namespace PluginHost {
                 asmName = asmName.Substring(0, comma).Trim();
             }
 
+            Assembly loaded;
+            if (Loaded.TryGetValue(asmName, out loaded)) {
+                return loaded;
+            }
+
             string dir;
             // Directories are searched in dictionary order and the first match wins, so two
             // plugins shipping the same dependency name share whichever copy is found first.
@@ -51,6 +58,7 @@ namespace PluginHost {
                         // Loaded from bytes, so the file is not held open, and the resulting
                         // assembly has no load location.
                         Assembly a = Assembly.Load(File.ReadAllBytes(path));
+                        Loaded[asmName] = a;
                         GC.KeepAlive(this);
                         return a;
                     }

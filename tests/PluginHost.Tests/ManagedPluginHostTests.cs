@@ -68,6 +68,18 @@ namespace PluginHost.Tests {
             Assert.Equal(42, host.CallFunction("Use", new StringBuilder()));
         }
 
+        [Fact]
+        public void CallFunction_SharesDependencyBetweenPlugins() {
+            string dir = NewDir();
+            string counter = Compile(dir, "Counter.dll", "public static class Counter { static int n; public static int Next() { return ++n; } }");
+            var hosts = new[] { "First.dll", "Second.dll" }.Select(name => {
+                var host = new ManagedPluginHost();
+                host.Load(Compile(dir, name, Usings + "public class P : ITCCPlugin { public int Next() { return Counter.Next(); } }", counter));
+                return host;
+            }).ToArray();
+            Assert.Equal(new[] { 1, 2 }, hosts.Select(host => host.CallFunction("Next", new StringBuilder())));
+        }
+
         [Theory]
         [InlineData("public bool Initialize() { return true; }", true)]
         [InlineData("public bool Initialize() { return false; }", false)]
