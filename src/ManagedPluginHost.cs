@@ -46,7 +46,6 @@ namespace PluginHost {
             InfoBuild = 0;
             InfoRetrieved = false;
             MethodCache = new Dictionary<string, MethodInfo>(StringComparer.OrdinalIgnoreCase);
-            GC.KeepAlive(this);
         }
 
         // Load plugin assembly and locate the plugin type among the exported
@@ -125,7 +124,6 @@ namespace PluginHost {
                     MethodCache[mi.Name] = mi;
                 }
             }
-            GC.KeepAlive(this);
         }
 
         // Call Initialize() if present and return its result

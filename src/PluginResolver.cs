@@ -20,7 +20,6 @@ namespace PluginHost {
             Dirs = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             Loaded = new Dictionary<string, Assembly>(StringComparer.OrdinalIgnoreCase);
             AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(OnResolve);
-            GC.KeepAlive(this);
         }
 
         // Register a plugin assembly directory
@@ -29,7 +28,6 @@ namespace PluginHost {
             // Keyed by file name without extension, case-insensitive, so re-registering a
             // same-named plugin replaces its directory rather than adding one.
             Dirs[name] = Path.GetDirectoryName(assemblyPath);
-            GC.KeepAlive(this);
         }
 
         // Called by AppDomain.AssemblyResolve
@@ -59,13 +57,11 @@ namespace PluginHost {
                         // assembly has no load location.
                         Assembly a = Assembly.Load(File.ReadAllBytes(path));
                         Loaded[asmName] = a;
-                        GC.KeepAlive(this);
                         return a;
                     }
                 }
             }
 
-            GC.KeepAlive(this);
             // Returning null lets the runtime raise its normal load failure for names not found in
             // any registered directory.
             return null;
