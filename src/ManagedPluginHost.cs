@@ -90,9 +90,8 @@ namespace PluginHost {
 
             // No interface found, try to find type by method presence
             if (PluginType == null) {
-                Type[] allTypes = PluginAssembly.GetExportedTypes();
-                for (int j = 0; j < allTypes.Length; j++) {
-                    Type u = allTypes[j];
+                for (int j = 0; j < types.Length; j++) {
+                    Type u = types[j];
                     if (!u.IsAbstract && !u.IsInterface) {
                         MethodInfo m1 = u.GetMethod("GetPluginInfo", BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static);
                         // Initialize must take no parameters here; GetPluginInfo above is matched
@@ -295,8 +294,7 @@ namespace PluginHost {
                 object[] inv = new object[1];
                 // String-taking methods receive a copy, so their edits never reach the caller's
                 // buffer; StringBuilder methods can write results back.
-                string str = arguments.ToString();
-                inv[0] = str;
+                inv[0] = arguments.ToString();
                 object target = m.IsStatic ? null : PluginInstance;
                 result = m.Invoke(target, inv);
             }

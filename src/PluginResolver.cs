@@ -19,7 +19,7 @@ namespace PluginHost {
         public PluginResolver() {
             Dirs = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             Loaded = new Dictionary<string, Assembly>(StringComparer.OrdinalIgnoreCase);
-            AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(OnResolve);
+            AppDomain.CurrentDomain.AssemblyResolve += OnResolve;
         }
 
         // Register a plugin assembly directory
@@ -43,11 +43,9 @@ namespace PluginHost {
                 return loaded;
             }
 
-            string dir;
             // Directories are searched in dictionary order and the first match wins, so two
             // plugins shipping the same dependency name share whichever copy is found first.
-            foreach (var kv in Dirs.Values) {
-                dir = kv;
+            foreach (string dir in Dirs.Values) {
                 string[] exts = new string[] { ".dll", ".exe" };
                 for (int i = 0; i < exts.Length; i++) {
                     string ext = exts[i];
