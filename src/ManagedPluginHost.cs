@@ -93,12 +93,12 @@ namespace PluginHost {
                 for (int j = 0; j < types.Length; j++) {
                     Type u = types[j];
                     if (!u.IsAbstract && !u.IsInterface) {
-                        MethodInfo m1 = u.GetMethod("GetPluginInfo", BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static);
+                        MethodInfo getPluginInfo = u.GetMethod("GetPluginInfo", BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static);
                         // Initialize must take no parameters here; GetPluginInfo above is matched
                         // by name with any signature, and an ambiguous overload set makes
                         // GetMethod throw.
-                        MethodInfo m2 = u.GetMethod("Initialize", BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static, null, Type.EmptyTypes, null);
-                        if (m1 != null && m2 != null) {
+                        MethodInfo initialize = u.GetMethod("Initialize", BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static, null, Type.EmptyTypes, null);
+                        if (getPluginInfo != null && initialize != null) {
                             PluginType = u;
                             break;
                         }
